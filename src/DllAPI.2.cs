@@ -1,0 +1,82 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using IQ_RetailAPI;
+using Newtonsoft.Json.Linq;
+
+namespace TeltaVio
+{
+    partial class DllAPI : API
+    {
+
+        #region IQ API Methods
+
+        /// <summary>
+        /// The parameter is marshalled as an ANSI string despite the Unicode charset.
+        /// </summary>
+        [DllImport("IQEntAPI.DLL", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Unicode, SetLastError = false)]
+        static extern int IQ_API_Request_Stock_MajorDepartment_Attributes([MarshalAs(UnmanagedType.LPStr)] string aParam, Int32 aParamLength, out IntPtr aResult, ref Int32 aResultLength);
+
+        #endregion
+
+        #region API Requests
+
+        public override dynamic RequestStockDepartments()
+        {
+            int pageSize = 100;
+            int offset = 0;
+
+            dynamic result = "";
+            bool breakOut = false;
+            string lastPage = null;
+
+            while (true)
+            {
+                JObject args = GetAuthElements();
+
+                AddPaging(args, pageSize, offset);
+
+                ApiRequest<Payload<JObject>> iqRequest = new ApiRequest<Payload<JObject>>(new Payload<JObject>(args));
+
+                dynamic response = MakeAPICall(iqRequest, new IQ_Func<string, int, IntPtr, int, int>(IQ_API_Request_Stock_MajorDepartment_Attributes));
+
+                result = response?.iq_api_result_data.iq_root_json.stock_major_departments;
+                
+                // A repeated page ends the loop without exporting it, and the method then returns
+                // null rather than the last data page.
+                if (IsRepeatPage(result, ref lastPage, "StockDepartments", offset, pageSize))
+                {
+                    breakOut = true;
+                    result = null;
+                    break;
+                }                
+
+                // A missing page is still passed to the exporter with the end flag set, so it can
+                // finish its output.
+                if (result == null)
+                {
+                    breakOut = true;
+                    Exporter.ExportLargeData(result, "StockDepartments", breakOut);
+                    break;
+                }
+
+                // A short page is taken as the last one; a full final page needs one more request,
+                // which comes back empty or repeated.
+                if (result.Count < pageSize)
+                {
+                    breakOut = true;
+                    Exporter.ExportLargeData(result, "StockDepartments", breakOut);
+                    break;
+                }
+
+                Exporter.ExportLargeData(result, "StockDepartments", breakOut);
+                // With a page size of 100, offsets run 0, 100, 200 and so on.
+                offset += pageSize;
+            }
+
+            return result;
+        }
+        #endregion
+
+    }
+}

@@ -1,0 +1,81 @@
+using Newtonsoft.Json.Linq;
+using System;
+
+namespace TeltaVio
+{
+    internal partial class DllAPI : API
+    {
+        #region API methods
+
+        /// <summary>
+        /// Fetches customer records page by page and exports each page, ending on a repeated, empty
+        /// or short page.
+        /// </summary>
+        public override object RequestDebtorAttributes()
+        {
+            int nReturned = 100;   // Size of returned pages - this could be recorded in app.config or db on a per Client basis
+            int offset = 0;
+            dynamic debtors = "";
+            bool repeatPage = false;
+            string md5 = null;
+
+            for (;;)
+            {
+                // Auth elements are rebuilt on every pass, so each page request is self-contained.
+                JObject jObjectBase = GetAuthElements();
+
+                AddPaging(jObjectBase, nReturned, offset);
+
+                var request = new ApiRequest<RequestPayload<JObject>>(new RequestPayload<JObject>(jObjectBase));
+
+                IQ_Func<string, int, IntPtr, int, int> func =
+                    new IQ_Func<string, int, IntPtr, int, int>(IQ_API_Request_Debtor_Attributes);
+
+                // call the API
+                var json = MakeAPICall(request, func);
+
+                debtors = json?.iq_api_result_data.iq_root_json.debtors_master;
+
+                // In test mode the raw page is kept unsanitized.
+                if (!(debtors == null || isTesting))
+                {
+                    debtors = SanitizeDebtors(debtors);
+                }
+
+                // The md5 value carries over between passes by ref. A repeated page is dropped
+                // unexported, so the method then returns null.
+                if (IsRepeatPage(debtors, ref md5, "Customers", offset, nReturned))
+                {  // Sent Response contains the same information as last time
+                    repeatPage = true;
+                    debtors = null;
+                    break;
+                }
+                
+                if (debtors == null) // not previously aborted - export whatever data came through
+                {
+                    repeatPage = true;
+                    // Passing true marks this as the final export call.
+                    Exporter.ExportLargeData(debtors, "Customers", repeatPage);
+                    break;
+                }
+
+                // A page shorter than nReturned is treated as the last one.
+                if (debtors.Count < nReturned)
+                {   // we have received an incomplete page - export data
+                    repeatPage = true;
+                    Exporter.ExportLargeData(debtors, "Customers", repeatPage);
+                    break;
+                }
+
+                // Write file as is
+                Exporter.ExportLargeData(debtors, "Customers", repeatPage);
+
+                // With 100 per page, offsets run 0, 100, 200 and so on.
+                offset += nReturned;
+            }
+
+            return debtors;
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,83 @@
+using Newtonsoft.Json.Linq;
+using System;
+using System.Runtime.InteropServices;
+
+namespace TeltaVio
+{
+    partial class DllAPI : API
+    {
+        /// <summary>
+        /// The request parameter is marshalled as an ANSI string even though CharSet is Unicode, so
+        /// the length passed alongside must match that encoding.
+        /// </summary>
+        [DllImport("IQEntAPI.DLL", CharSet = CharSet.Unicode, EntryPoint = "IQ_API_Request_Debtor_Price_List", CallingConvention = CallingConvention.StdCall)]
+        private static extern int IQ_API_Request_Debtor_Price_List([MarshalAs(UnmanagedType.LPStr)] string aParam, int aParamLength, out IntPtr aResult, ref int aResultLength);
+
+        public override dynamic RequestPricelists()
+        {
+            var aPageSize = 100;
+            var aStartPage = 0;
+            dynamic aPriceLists = "";
+            dynamic aIsDone = false;
+            string aWhere = null;
+
+            while (true)
+            {
+                //Get params
+                JObject RequestParams = GetAuthElements();
+
+                AddPaging(RequestParams, aPageSize, aStartPage);
+
+                //Make the request
+                var callAPIClasst = new ApiRequest<AuthEnvelope<JObject>>(new AuthEnvelope<JObject>(RequestParams));
+                var APIReturn = MakeAPICall(callAPIClasst, IQ_API_Request_Debtor_Price_List);
+
+
+                // Any missing level in the result path, not just a null APIReturn, throws here
+                // instead of ending the loop, because the navigation is dynamic.
+                aPriceLists = APIReturn != null ? APIReturn.iq_api_result_data.iq_root_json.debtor_stock_pricelists : null;
+
+                // Sanityse the data
+                if (aPriceLists != null && !isTesting)
+                    aPriceLists = SanitizePricelists(aPriceLists);
+
+                // If it is a repeat page stop the loop
+                if (IsRepeatPage(aPriceLists, ref aWhere, "PriceLists", aStartPage, aPageSize))
+                {
+                    aIsDone = true;
+                    aPriceLists = null;
+                    break;
+                }
+
+                // If it is a last page save the work with isDone = true.
+                if (aPriceLists == null)
+                {
+                    aIsDone = true;
+                    // A null page is still exported with the done flag set so the export gets
+                    // finished.
+                    Exporter.ExportLargeData(aPriceLists, "PriceLists", true);
+                    break;
+                }
+                else if (aPriceLists.Count < aPageSize)
+                {
+                    aIsDone = true;
+                    Exporter.ExportLargeData(aPriceLists, "PriceLists", aIsDone);
+                    break;
+                }
+                else
+                {
+                    Exporter.ExportLargeData(aPriceLists, "PriceLists", aIsDone);
+                    // aStartPage is a record offset, so with a page size of 100 the requests start
+                    // at 0, 100, 200 and so on.
+                    aStartPage += aPageSize;
+                    continue;
+                }
+
+            }
+
+            // After a repeat page this returns null; otherwise it returns only the last page
+            // fetched.
+            return aPriceLists;
+        }
+    }
+}
