@@ -1,7 +1,6 @@
 using CsvHelper;
 using CsvHelper.Configuration;
 using CsvHelper.Configuration.Attributes;
-using TeltaVio.SharedClasses;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

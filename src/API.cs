@@ -13,7 +13,7 @@ namespace TeltaVio
 	// This class contains the base methods that are common to the API calls within IQ.
 	// New instances are made for each endpoint to use. Each class is then in charge of mapping
 	// IQ object types with the desired structures.
-	abstract class API
+	abstract partial class API
 	{
 		/// <summary>
 		/// Set once by the constructor and left for subclasses to consult.

@@ -104,7 +104,7 @@ namespace TeltaVio
         /// directory is set on every call, before the first native call, so that IQEntAPI.DLL and
         /// its dependencies resolve from the configured folder.
         /// </summary>
-        private object MakeAPICall(object messageJson, IQ_Func<string, int, IntPtr, int, int> apiMethod)
+        private dynamic MakeAPICall(object messageJson, IQ_Func<string, int, IntPtr, int, int> apiMethod)
         {
             var enterpriseDir = ConfigurationManager.AppSettings.Get("IQ Enterprise Directory");
             SetDllDirectory(enterpriseDir);
@@ -236,6 +236,20 @@ namespace TeltaVio
                 Logger.instance.Log($"[DLL API] \"{apiMethod.Method.Name}\" non-JSON/invalid JSON response preview:\n{responsePreview}");
                 throw;
             }
+        }
+
+        // Reads the DLL's result, an ANSI char buffer of resultLength bytes, as a string and frees
+        // it. Null for a zero pointer.
+        private static string ConvertAPIResponse(IntPtr resultPtr, int resultLength)
+        {
+            if (resultPtr == IntPtr.Zero)
+            {
+                return null;
+            }
+
+            string response = Marshal.PtrToStringAnsi(resultPtr, resultLength);
+            IQ_API_Free_PChar(resultPtr);
+            return response;
         }
 
         // Helper used by DLL mode to page API calls.

@@ -6,9 +6,6 @@ namespace TeltaVio
 {
     partial class DllAPI : API
     {
-        [DllImport("IQEntAPI.DLL", EntryPoint = "IQ_API_Request_Promotion", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Unicode)]
-        private static extern int IQ_API_Request_Promotion([MarshalAs(UnmanagedType.LPStr)]string aParam, int aParamLength, out IntPtr aResult, ref int aResultLength);
-
         /// <summary>
         /// Pages through promotions 100 at a time, exporting each page; the final export call
         /// carries isLastPage true. Returns the last page's data, or null when paging ends on an
@@ -28,7 +25,7 @@ namespace TeltaVio
                 JObject authElements = GetAuthElements();
                 AddPaging(authElements, take, skip);
 
-                ApiRequest<JsonPayload<JObject>> promotionRequest = new ApiRequest<JsonPayload<JObject>>(new JsonPayload<JObject>(authElements));
+                ApiRequest<RequestPayload<JObject>> promotionRequest = new ApiRequest<RequestPayload<JObject>>(new RequestPayload<JObject>(authElements));
                 dynamic apiResult = MakeAPICall(promotionRequest, new IQ_Func<string, int, IntPtr, int, int>(IQ_API_Request_Promotion));
 
                 promotionsJson = apiResult is null ? null : apiResult.iq_api_result_data.iq_root_json.stock_promotions;

@@ -1,23 +1,12 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using IQ_RetailAPI;
 using Newtonsoft.Json.Linq;
 
 namespace TeltaVio
 {
     partial class DllAPI : API
     {
-
-        #region IQ API Methods
-
-        /// <summary>
-        /// The parameter is marshalled as an ANSI string despite the Unicode charset.
-        /// </summary>
-        [DllImport("IQEntAPI.DLL", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Unicode, SetLastError = false)]
-        static extern int IQ_API_Request_Stock_MajorDepartment_Attributes([MarshalAs(UnmanagedType.LPStr)] string aParam, Int32 aParamLength, out IntPtr aResult, ref Int32 aResultLength);
-
-        #endregion
 
         #region API Requests
 
@@ -36,7 +25,7 @@ namespace TeltaVio
 
                 AddPaging(args, pageSize, offset);
 
-                ApiRequest<Payload<JObject>> iqRequest = new ApiRequest<Payload<JObject>>(new Payload<JObject>(args));
+                ApiRequest<RequestPayload<JObject>> iqRequest = new ApiRequest<RequestPayload<JObject>>(new RequestPayload<JObject>(args));
 
                 dynamic response = MakeAPICall(iqRequest, new IQ_Func<string, int, IntPtr, int, int>(IQ_API_Request_Stock_MajorDepartment_Attributes));
 

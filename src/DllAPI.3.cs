@@ -76,6 +76,52 @@ namespace TeltaVio
 
             return debtors;
         }
+
+        /// <summary>
+        /// Fetches stock records page by page as RequestDebtorAttributes does, and exports each
+        /// page as "Stock".
+        /// </summary>
+        public override object RequestStockAttributes()
+        {
+            int nReturned = 100;
+            int offset = 0;
+            dynamic stock = "";
+            string md5 = null;
+
+            for (;;)
+            {
+                JObject jObjectBase = GetAuthElements();
+                AddPaging(jObjectBase, nReturned, offset);
+                var request = new ApiRequest<RequestPayload<JObject>>(new RequestPayload<JObject>(jObjectBase));
+
+                var json = MakeAPICall(request, new IQ_Func<string, int, IntPtr, int, int>(IQ_API_Request_Stock_Attributes));
+                stock = json?.iq_api_result_data.iq_root_json.stock_master;
+
+                if (!(stock == null || isTesting))
+                {
+                    stock = SanitizeStock(stock);
+                }
+
+                // A repeated page is dropped unexported
+                if (IsRepeatPage(stock, ref md5, "Stock", offset, nReturned))
+                {
+                    stock = null;
+                    break;
+                }
+
+                // No data or a short page ends the run
+                if (stock == null || stock.Count < nReturned)
+                {
+                    Exporter.ExportLargeData(stock, "Stock", true);
+                    break;
+                }
+
+                Exporter.ExportLargeData(stock, "Stock", false);
+                offset += nReturned;
+            }
+
+            return stock;
+        }
         #endregion
     }
 }

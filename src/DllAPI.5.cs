@@ -6,13 +6,6 @@ namespace TeltaVio
 {
     partial class DllAPI : API
     {
-        /// <summary>
-        /// The request parameter is marshalled as an ANSI string even though CharSet is Unicode, so
-        /// the length passed alongside must match that encoding.
-        /// </summary>
-        [DllImport("IQEntAPI.DLL", CharSet = CharSet.Unicode, EntryPoint = "IQ_API_Request_Debtor_Price_List", CallingConvention = CallingConvention.StdCall)]
-        private static extern int IQ_API_Request_Debtor_Price_List([MarshalAs(UnmanagedType.LPStr)] string aParam, int aParamLength, out IntPtr aResult, ref int aResultLength);
-
         public override dynamic RequestPricelists()
         {
             var aPageSize = 100;
@@ -29,7 +22,7 @@ namespace TeltaVio
                 AddPaging(RequestParams, aPageSize, aStartPage);
 
                 //Make the request
-                var callAPIClasst = new ApiRequest<AuthEnvelope<JObject>>(new AuthEnvelope<JObject>(RequestParams));
+                var callAPIClasst = new ApiRequest<RequestPayload<JObject>>(new RequestPayload<JObject>(RequestParams));
                 var APIReturn = MakeAPICall(callAPIClasst, IQ_API_Request_Debtor_Price_List);
 
 

@@ -7,9 +7,6 @@ namespace TeltaVio
 	internal partial class DllAPI : API
 	{
 
-		[DllImport("IQEntAPI.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
-		private static extern int IQ_API_Request_Stock_ContractPricing([MarshalAs(UnmanagedType.LPStr)] string aParam, int aParamLength, out IntPtr aResult, ref int aResultLength);
-
 		public override object RequestContractPricing()
 		{
 			// Try grabbing 100 every time
@@ -29,7 +26,7 @@ namespace TeltaVio
 				authElements.Add("record_limit", limit);
 				authElements.Add("record_offset", offset);
 
-				ApiRequest<RequestEnvelope<JObject>> apiFunc = new ApiRequest<RequestEnvelope<JObject>>(new RequestEnvelope<JObject>(authElements));
+				ApiRequest<RequestPayload<JObject>> apiFunc = new ApiRequest<RequestPayload<JObject>>(new RequestPayload<JObject>(authElements));
 
 				dynamic result = MakeAPICall(apiFunc, IQ_API_Request_Stock_ContractPricing);
 				dynamic json = result?.iq_api_result_data?.iq_root_json?.stock_contract_pricing;

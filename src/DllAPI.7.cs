@@ -7,9 +7,6 @@ namespace TeltaVio
 {
     partial class DllAPI : API
     {
-        [DllImport("IQEntAPI.DLL", EntryPoint = "IQ_API_Request_Stock_ContractPricing_Itemized", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
-        private static extern int IQ_API_Request_Stock_ContractPricing_Itemized([MarshalAs(UnmanagedType.LPStr)] string aParam, int aParamLength, out IntPtr aResult, ref int aResultLength);
-
         public override object RequestContractPricingItemized()
         {
 			int limit = 100;
@@ -24,7 +21,7 @@ namespace TeltaVio
 				parms.Remove("record_offset");
 				parms.Add("record_limit", limit);
 				parms.Add("record_offset", offset);
-				var request = new ApiRequest<Envelope<JObject>>(new Envelope<JObject>(parms));
+				var request = new ApiRequest<RequestPayload<JObject>>(new RequestPayload<JObject>(parms));
 				// Passes the DLL entry point as the callback; the wrapper owns marshalling the
 				// request and the returned buffer.
 				dynamic response = MakeAPICall(request, new IQ_Func<string, int, IntPtr, int, int>(IQ_API_Request_Stock_ContractPricing_Itemized));

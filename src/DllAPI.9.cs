@@ -49,7 +49,7 @@ namespace TeltaVio
                 Logger.instance.Log("[Invoices] Text_Filter: INVDATE > '" + fromDate + "'");
             }
 
-            ApiRequest<AuthRequest<JObject>> request = new ApiRequest<AuthRequest<JObject>>(new AuthRequest<JObject>(iqAuthElements));
+            ApiRequest<RequestPayload<JObject>> request = new ApiRequest<RequestPayload<JObject>>(new RequestPayload<JObject>(iqAuthElements));
             dynamic result = MakeAPICall(request, new IQ_Func<string, int, IntPtr, int, int>(IQ_API_Request_Document_Invoice));
             // The caller receives only processing_documents, or null if the call returned nothing.
             result = result == null ? result : result.iq_api_result_data.iq_root_json.processing_documents;
@@ -330,10 +330,20 @@ namespace TeltaVio
             return overrides;
         }
 
+        public override object RequestGenericSQL(string sql)
+        {
+            JObject iqAuthElements = GetAuthElements();
+            iqAuthElements.Add("IQ_SQL_Text", sql);
+            ApiRequest<RequestPayload<JObject>> request = new ApiRequest<RequestPayload<JObject>>(new RequestPayload<JObject>(iqAuthElements));
+
+            dynamic result = MakeAPICall(request, new IQ_Func<string, int, IntPtr, int, int>(IQ_API_Request_GenericSQL));
+            return result == null ? null : result.iq_api_result_data.records;
+        }
+
         public override object RequestSalesOrders()
         {
             JObject iqAuthElements = GetAuthElements();
-            ApiRequest<SalesOrderRequest<JObject>> request = new ApiRequest<SalesOrderRequest<JObject>>(new SalesOrderRequest<JObject>(iqAuthElements));
+            ApiRequest<RequestPayload<JObject>> request = new ApiRequest<RequestPayload<JObject>>(new RequestPayload<JObject>(iqAuthElements));
 
             dynamic result = MakeAPICall(request, new IQ_Func<string, int, IntPtr, int, int>(IQ_API_Request_Document_Sales_Order));
             // Null passes through unchanged; otherwise only processing_documents is kept.
