@@ -124,14 +124,15 @@ namespace TeltaVio
 		// Get the authentication XML blob. Exact same as the JSON version, just in XML.  
 		protected static List<XElement> GetAuthElementsXML()
 		{
-			// The settings are read without validation and the partner passphrase is not included,
-			// so this block differs from the JSON one in both checks and content.
+			// The settings are read without validation, so this block differs from the JSON one in
+			// its checks.
 			return new List<XElement>()
 			{
 				new XElement("IQ_Company_Number", ConfigurationManager.AppSettings.Get("IQ Company Number")),
 				new XElement("IQ_Terminal_Number", ConfigurationManager.AppSettings.Get("IQ Terminal Number")),
 				new XElement("IQ_User_Number", ConfigurationManager.AppSettings.Get("IQ User Number")),
 				new XElement("IQ_User_Password", ConfigurationManager.AppSettings.Get("IQ User Password")),
+				new XElement("IQ_Partner_Passphrase", ConfigurationManager.AppSettings.Get("IQ Partner Passphrase")),
 			};
 		}
 

@@ -30,6 +30,11 @@ namespace TeltaVio
                 dynamic response = MakeAPICall(iqRequest, new IQ_Func<string, int, IntPtr, int, int>(IQ_API_Request_Stock_MajorDepartment_Attributes));
 
                 result = response?.iq_api_result_data.iq_root_json.stock_major_departments;
+
+                if (result != null && !isTesting)
+                {
+                    result = SanitizeStockDepartment(result);
+                }
                 
                 // A repeated page ends the loop without exporting it, and the method then returns
                 // null rather than the last data page.

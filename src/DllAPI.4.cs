@@ -48,7 +48,8 @@ namespace TeltaVio
                 Exporter.ExportLargeData(result, "Contacts", done);
                 break;
             }
-           else if (result.Count < count)
+           // The short page is decided on the page's debtors, not on the contacts they gave
+           else if (document.Count < count)
             {
                  done = true;
                  Exporter.ExportLargeData(result, "Contacts", done);

@@ -48,7 +48,7 @@ namespace TeltaVio
 				int next_offset = -1;
 				try
 				{
-					record_count = (int)(response?.iq_api_result_data?.iq_page_data?.record_count ?? 0);
+					record_count = (int)(response?.iq_page_data?.record_count ?? 0);
 				}
 				catch
 				{
@@ -56,7 +56,7 @@ namespace TeltaVio
 				}
 				try
 				{
-					next_offset = (int)(response?.iq_api_result_data?.iq_page_data?.next_offset ?? -1);
+					next_offset = (int)(response?.iq_page_data?.next_offset ?? -1);
 				}
 				catch
 				{

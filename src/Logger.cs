@@ -49,14 +49,12 @@ namespace TeltaVio
                             File.WriteAllLines(logPath, logLines);
                         }
                     }
+                    writer = File.AppendText(logPath);
                 }
                 catch (Exception e)
                 {
                     Console.WriteLine($"Couldn't open log file: {e.ToString()}");
                 }
-                // This runs outside the try, so a path that cannot be opened throws from the
-                // constructor despite the earlier catch.
-                writer = File.AppendText(logPath);
             }
         }
 
