@@ -2,7 +2,7 @@
  * Stand-in for IQ Retail Enterprise's native API library, IQEntAPI.DLL, and for kernel32's
  * SetDllDirectory, which these Linux machines lack. It is not IQ: it serves a stand-in company,
  * a folder of data files (the "IQ Enterprise Directory" setting), so that the program's own code
- * can run. stubs.targets builds it as IQEntAPI.DLL.so, with kernel32.dll.so the same file.
+ * can run. stubs.targets builds it as IQEntAPI.DLL.so, and kernel32.dll.so a copy of it.
  *
  * - IQ_API_Request_<Name> serves the JSON array in <dir>/<Name>.json a page at a time
  *   (record_limit records from record_offset, all without a limit).
@@ -20,12 +20,20 @@
 /* IQ error code of a refused request that is not an authentication or document error */
 #define REQUEST_FAILED 3
 
-static char company_dir[4096] = ".";
+/* SetDllDirectory keeps its directory in the process environment, so that the copy loaded as
+ * kernel32.dll.so and the one loaded as IQEntAPI.DLL.so share it. */
+#define DIRECTORY_VARIABLE "IQ_STAND_IN_DIRECTORY"
 
 int SetDllDirectory(const char *directory)
 {
-    snprintf(company_dir, sizeof company_dir, "%s", directory ? directory : ".");
-    return 1;
+    return setenv(DIRECTORY_VARIABLE, directory ? directory : ".", 1) == 0;
+}
+
+/* The stand-in company: the directory SetDllDirectory was given */
+static const char *company_dir(void)
+{
+    const char *directory = getenv(DIRECTORY_VARIABLE);
+    return directory ? directory : ".";
 }
 
 void IQ_API_Free_PChar(char *aChar)
@@ -37,7 +45,7 @@ void IQ_API_Free_PChar(char *aChar)
 static char *read_company_file(const char *name)
 {
     char path[4352];
-    snprintf(path, sizeof path, "%s/%s", company_dir, name);
+    snprintf(path, sizeof path, "%s/%s", company_dir(), name);
     FILE *f = fopen(path, "rb");
     if (!f)
         return NULL;
@@ -97,7 +105,7 @@ static char *run_sql(sqlite3 *db, const char *sql, char **why)
     sqlite3 *company;
     sqlite3_stmt *stmt;
     char *records = strdup("[]");
-    snprintf(path, sizeof path, "%s/company.db", company_dir);
+    snprintf(path, sizeof path, "%s/company.db", company_dir());
     if (sqlite3_open(path, &company) != SQLITE_OK)
         *why = strdup(sqlite3_errmsg(company));
     while (!*why && sql && *sql)
@@ -176,8 +184,8 @@ static int serve(const char *name, const char *member, const char *request, char
         char *data = read_company_file(file);
         if (!data)
         {
-            why = malloc(strlen(company_dir) + strlen(file) + 32);
-            sprintf(why, "No data file %s/%s", company_dir, file);
+            why = malloc(strlen(company_dir()) + strlen(file) + 32);
+            sprintf(why, "No data file %s/%s", company_dir(), file);
         }
         else
         {
@@ -374,7 +382,7 @@ static int submit(const char *kind, const char *request, char **result, int *len
     else
     {
         char path[4352];
-        snprintf(path, sizeof path, "%s/Submitted_%s.xml", company_dir, kind);
+        snprintf(path, sizeof path, "%s/Submitted_%s.xml", company_dir(), kind);
         FILE *submitted = fopen(path, "ab");
         if (submitted)
         {
