@@ -86,7 +86,7 @@ namespace TeltaVio
             int nReturned = 100;
             int offset = 0;
             dynamic stock = "";
-            string md5 = null;
+            string lastPage = null;
 
             for (;;)
             {
@@ -103,7 +103,7 @@ namespace TeltaVio
                 }
 
                 // A repeated page is dropped unexported
-                if (IsRepeatPage(stock, ref md5, "Stock", offset, nReturned))
+                if (IsRepeatPage(stock, ref lastPage, "Stock", offset, nReturned))
                 {
                     stock = null;
                     break;
