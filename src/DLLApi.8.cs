@@ -38,6 +38,7 @@ namespace TeltaVio
                 {
                     isLastPage = true;
                     promotionsJson = null;
+                    Exporter.ExportLargeData(promotionsJson, "Promotions", isLastPage);
                     break;
                 }
 

@@ -42,6 +42,7 @@ namespace TeltaVio
                 {
                     breakOut = true;
                     result = null;
+                    Exporter.ExportLargeData(result, "StockDepartments", breakOut);
                     break;
                 }                
 

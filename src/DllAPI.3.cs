@@ -48,6 +48,7 @@ namespace TeltaVio
                 {  // Sent Response contains the same information as last time
                     repeatPage = true;
                     debtors = null;
+                    Exporter.ExportLargeData(debtors, "Customers", repeatPage);
                     break;
                 }
                 
@@ -106,6 +107,7 @@ namespace TeltaVio
                 if (IsRepeatPage(stock, ref lastPage, "Stock", offset, nReturned))
                 {
                     stock = null;
+                    Exporter.ExportLargeData(stock, "Stock", true);
                     break;
                 }
 

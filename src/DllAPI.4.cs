@@ -33,12 +33,12 @@ namespace TeltaVio
 
                 result = result == null || isTesting ? result : SanitizeContacts(result);
 
-           // A repeat page is dropped without export, so the final call for that run never passes
-           // done as true.
+           // A repeat page is dropped, and the final call ends the run with the pages before it
            if (IsRepeatPage(result, ref last_key, "Contacts", start, count))
                {
                 done = true;
                 result = null;
+                Exporter.ExportLargeData(result, "Contacts", done);
                 break;
                }
 

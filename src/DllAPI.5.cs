@@ -39,6 +39,7 @@ namespace TeltaVio
                 {
                     aIsDone = true;
                     aPriceLists = null;
+                    Exporter.ExportLargeData(aPriceLists, "PriceLists", aIsDone);
                     break;
                 }
 

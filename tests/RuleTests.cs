@@ -29,6 +29,13 @@ namespace TeltaVio.Tests
 
             Assert.Contains("Paging for DealsByGroup appears stuck", run.Output.ToString());
             Assert.Equal(100, run.Csv("DealsByGroup").Count);
+
+            // The pages before the repeat still stand in the export
+            run.Data("Debtor_Attributes", TestRun.Records(300, i => new { debtor_account = $"D{i % 100}" }));
+            run.Run("customers");
+
+            Assert.Contains("Paging for Customers appears stuck", run.Output.ToString());
+            Assert.Equal(100, run.Csv("Customers").Count);
         }
 
         [Fact]
