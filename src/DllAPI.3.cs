@@ -107,11 +107,9 @@ namespace TeltaVio
                 if (IsRepeatPage(stock, ref lastPage, "Stock", offset, nReturned))
                 {
                     stock = null;
-                    Exporter.ExportLargeData(stock, "Stock", true);
-                    break;
                 }
 
-                // No data or a short page ends the run
+                // No data, a repeated page or a short page ends the run
                 if (stock == null || stock.Count < nReturned)
                 {
                     Exporter.ExportLargeData(stock, "Stock", true);
