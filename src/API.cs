@@ -77,7 +77,7 @@ namespace TeltaVio
 			// The hex digits are produced lowercase and then upper-cased, so the result is always
 			// 40 uppercase characters, e.g. "abc" hashes to a string starting "A9993E36". Callers
 			// comparing against this value must match that case.
-			return string.Concat(new SHA1Managed().ComputeHash(Encoding.UTF8.GetBytes(input)).Select(b => b.ToString("x2"))).ToUpper();
+			return string.Concat(SHA1.HashData(Encoding.UTF8.GetBytes(input)).Select(b => b.ToString("x2"))).ToUpper();
 		}
 
 		// Get the authentication JToken objects  

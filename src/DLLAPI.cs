@@ -128,12 +128,11 @@ namespace TeltaVio
             // itself.
             try
             {
-                // Avoid dumping full tokens/passwords into logs; show preview only
-                string preview = messageText.Length > 800 ? messageText.Substring(0, 800) + "..." : messageText;
-                // Only the first 800 characters are redacted and logged. A password field that is
-                // cut by the truncation has no closing quote, so this pattern will not match it.
-                preview = System.Text.RegularExpressions.Regex.Replace(preview, "(\\\"IQ_User_Password\\\"\\s*:\\s*\\\")[^\\\"]*(\\\")", "$1***REDACTED***$2", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-                preview = System.Text.RegularExpressions.Regex.Replace(preview, "(\\\"IQ_Partner_Passphrase\\\"\\s*:\\s*\\\")[^\\\"]*(\\\")", "$1***REDACTED***$2", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                // Avoid dumping full tokens/passwords into logs; redact the whole request (escaped
+                // quotes included), then show the first 800 characters only
+                string preview = System.Text.RegularExpressions.Regex.Replace(messageText, "(\\\"IQ_User_Password\\\"\\s*:\\s*\\\")(?:[^\\\"\\\\]|\\\\.)*(\\\")", "$1***REDACTED***$2", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                preview = System.Text.RegularExpressions.Regex.Replace(preview, "(\\\"IQ_Partner_Passphrase\\\"\\s*:\\s*\\\")(?:[^\\\"\\\\]|\\\\.)*(\\\")", "$1***REDACTED***$2", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                preview = preview.Length > 800 ? preview.Substring(0, 800) + "..." : preview;
                 Logger.instance.Log($"[DLL API] Request preview (redacted):\n{preview}");
             }
             catch { }

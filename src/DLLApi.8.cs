@@ -33,7 +33,7 @@ namespace TeltaVio
                 promotionsJson = promotionsJson == null || isTesting ? promotionsJson : SanitizePromotions(promotionsJson);
 
                 // Checked before the null test so a repeated page stops paging without exporting
-                // anything again.
+                // it again; the null export carries the last-page flag.
                 if (IsRepeatPage(promotionsJson, ref lastPageId, "Promotions", skip, take))
                 {
                     isLastPage = true;

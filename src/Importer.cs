@@ -41,11 +41,19 @@ namespace TeltaVio
             foreach (var xmlPath in Directory.GetFiles(exportsDir, orderPathTemplate, SearchOption.TopDirectoryOnly))
             {
                 XElement order;
-                using (StreamReader SR = new StreamReader(xmlPath))
+                try
                 {
-                    // The file is parsed before anything moves. Malformed XML therefore throws
-                    // here and the file stays in Exports, which stops the whole run.
-                    order = XElement.Parse(SR.ReadToEnd());
+                    using (StreamReader SR = new StreamReader(xmlPath))
+                    {
+                        order = XElement.Parse(SR.ReadToEnd());
+                    }
+                }
+                catch (System.Xml.XmlException e)
+                {
+                    // Malformed XML goes to the failed folder, so it blocks no other order
+                    Logger.instance.Log($"Error reading order file \"{xmlPath}\": {e.Message}");
+                    File.Move(xmlPath, Path.Combine(exportsFailedDir, Path.GetFileName(xmlPath)), true);
+                    continue;
                 }
                 var xmlFile = new FileInfo(xmlPath);
 
@@ -183,9 +191,19 @@ namespace TeltaVio
             foreach (var xmlPath in Directory.GetFiles(exportsDir, quotePathTemplate, SearchOption.TopDirectoryOnly))
             {
                 XElement quote;
-                using (StreamReader SR = new StreamReader(xmlPath))
+                try
                 {
-                    quote = XElement.Parse(SR.ReadToEnd());
+                    using (StreamReader SR = new StreamReader(xmlPath))
+                    {
+                        quote = XElement.Parse(SR.ReadToEnd());
+                    }
+                }
+                catch (System.Xml.XmlException e)
+                {
+                    // Malformed XML goes to the failed folder, so it blocks no other quote
+                    Logger.instance.Log($"Error reading quote file \"{xmlPath}\": {e.Message}");
+                    File.Move(xmlPath, Path.Combine(exportsFailedDir, Path.GetFileName(xmlPath)), true);
+                    continue;
                 }
                 var xmlFile = new FileInfo(xmlPath);
 

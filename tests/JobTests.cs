@@ -26,7 +26,12 @@ namespace TeltaVio.Tests
         public void CustomersExportsEveryPageSanitized()
         {
             Debtors();
+            // Secrets past the log's 800-character preview, or holding a quote, are still redacted
+            run.Set("IQ User Password", "pa\"ssTAIL");
+            run.Set("IQ Partner Passphrase", new string('K', 780) + "TAIL");
             Assert.Equal(0, run.Run("customers"));
+            Assert.DoesNotContain("TAIL", run.Output.ToString());
+            Assert.DoesNotContain("KKK", run.Output.ToString());
 
             var rows = run.Csv("Customers");
             Assert.Equal(150, rows.Count);
@@ -209,7 +214,10 @@ namespace TeltaVio.Tests
         {
             run.Stock(("HAM100", 5));
             run.Document("SO-1001.xml", ("HAM100", 2));
+            // A malformed file is put aside and blocks no other order
+            File.WriteAllText(Path.Combine(run.Base, "Exports", "SO-1000.xml"), "<Sales_Order>");
             Assert.Equal(0, run.Run("orders"));
+            Assert.True(File.Exists(Path.Combine(run.Base, "Exports", "FailedOrderImports", "SO-1000.xml")));
 
             Assert.Contains("Telrenix order #1001 successfully imported", run.Results("SuccessfulOrderImports", "SO-1001.xml"));
             Assert.Contains("<Cashier_Number>1</Cashier_Number>", File.ReadAllText(Path.Combine(run.Company, "Submitted_Sales_Order.xml")));
@@ -220,7 +228,9 @@ namespace TeltaVio.Tests
         {
             run.Stock(("HAM100", 5));
             run.Document("QU-2001.xml", ("HAM100", 2));
+            File.WriteAllText(Path.Combine(run.Base, "Exports", "QU-2000.xml"), "<Sales_Order>");
             Assert.Equal(0, run.Run("quotes"));
+            Assert.True(File.Exists(Path.Combine(run.Base, "Exports", "FailedQuoteImports", "QU-2000.xml")));
 
             Assert.Contains("Telrenix quote #2001 successfully imported", run.Results("SuccessfulQuoteImports", "QU-2001.xml"));
             Assert.True(File.Exists(Path.Combine(run.Company, "Submitted_Quote.xml")));

@@ -36,6 +36,10 @@ namespace TeltaVio.Tests
 
             Assert.Contains("Paging for Customers appears stuck", run.Output.ToString());
             Assert.Equal(100, run.Csv("Customers").Count);
+
+            run.Data("Promotion", TestRun.Records(300, i => new { description = $"P{i % 100}", promo_items = new[] { new { item_code = "S1" } } }));
+            run.Run("promotions");
+            Assert.Equal(100, run.Csv("Promotions").Count);
         }
 
         [Fact]
