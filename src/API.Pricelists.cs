@@ -15,25 +15,25 @@ namespace TeltaVio
         /// </summary>
         protected dynamic SanitizePricelists(dynamic rawData)
         {
-            Dictionary<string, Func<JToken, List<KeyValuePair<string, JToken>>>> desserializationFormat = new Dictionary<string, Func<JToken, List<KeyValuePair<string, JToken>>>>()
+            Dictionary<string, Func<JToken, List<KeyValuePair<string, JToken>>>> conversions = new Dictionary<string, Func<JToken, List<KeyValuePair<string, JToken>>>>()
             {
                 {
                     "prices",
                     token => {
-                        List<KeyValuePair<string, JToken>> empty = new List<KeyValuePair<string, JToken>>();
+                        List<KeyValuePair<string, JToken>> priceFields = new List<KeyValuePair<string, JToken>>();
                         // Periods are numbered from 1 in input order, so the first period yields
                         // price1_start_date through price1_discount; an item with three periods
                         // gets twelve columns, and one with none gets no price columns.
                         int index = 1;
-                        foreach (dynamic dailyPrice in token)
+                        foreach (dynamic period in token)
                         {
-                            empty.Add(new KeyValuePair<string, JToken>(string.Format("price{0}_start_date", index), dailyPrice.start_date));
-                            empty.Add(new KeyValuePair<string, JToken>(string.Format("price{0}_end_date", index), dailyPrice.end_date));
-                            empty.Add(new KeyValuePair<string, JToken>(string.Format("price{0}_amount", index), dailyPrice.amount));
-                            empty.Add(new KeyValuePair<string, JToken>(string.Format("price{0}_discount", index), dailyPrice.discount));
+                            priceFields.Add(new KeyValuePair<string, JToken>(string.Format("price{0}_start_date", index), period.start_date));
+                            priceFields.Add(new KeyValuePair<string, JToken>(string.Format("price{0}_end_date", index), period.end_date));
+                            priceFields.Add(new KeyValuePair<string, JToken>(string.Format("price{0}_amount", index), period.amount));
+                            priceFields.Add(new KeyValuePair<string, JToken>(string.Format("price{0}_discount", index), period.discount));
                             index++;
                         }
-                        return empty;
+                        return priceFields;
                     }
                 }
             };
@@ -42,7 +42,7 @@ namespace TeltaVio
 
             foreach (dynamic row in rawData)
             {
-                foreach (JObject flattenedRow in (JArray)SanitizeData(row.items, desserializationFormat))
+                foreach (JObject flattenedRow in SanitizeData(row.items, conversions))
                 {
                     // JObject.Add throws if the flattened row already holds a property with this
                     // name.

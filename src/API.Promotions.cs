@@ -20,24 +20,24 @@ namespace TeltaVio
 			foreach (var promotion in rawData)
 				foreach (var promoItem in promotion.promo_items)
 				{
-					var itemendiserz = new JObject();
+					var row = new JObject();
 
-					itemendiserz.Add("item_code", promoItem.item_code);
-					itemendiserz.Add("price", promoItem.price);
-					itemendiserz.Add("export_class", promotion.export_class);
-					itemendiserz.Add("description", promotion.description);
-					itemendiserz.Add("start_date", promotion.start_date);
-					itemendiserz.Add("end_date", promotion.end_date);
-					itemendiserz.Add("active", promotion.active);
+					row.Add("item_code", promoItem.item_code);
+					row.Add("price", promoItem.price);
+					row.Add("export_class", promotion.export_class);
+					row.Add("description", promotion.description);
+					row.Add("start_date", promotion.start_date);
+					row.Add("end_date", promotion.end_date);
+					row.Add("active", promotion.active);
 					// Records may carry the buy count as either buy_quantity or quantity_buy; the
 					// first wins when both are present.
-					itemendiserz.Add("buy_quantity", promotion.buy_quantity ?? promotion.quantity_buy);
-					itemendiserz.Add("free_quantity", promotion.free_quantity);
-					itemendiserz.Add("discount_percentage_per_item",
+					row.Add("buy_quantity", promotion.buy_quantity ?? promotion.quantity_buy);
+					row.Add("free_quantity", promotion.free_quantity);
+					row.Add("discount_percentage_per_item",
 						promotion.discount_percentage_per_item);
 
 					// Output order follows input promotions, then their items.
-					sanitizedPromotions.Add(itemendiserz);
+					sanitizedPromotions.Add(row);
 				}
 
 			return sanitizedPromotions;

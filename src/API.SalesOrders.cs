@@ -18,24 +18,24 @@ namespace TeltaVio
 
             // Each element of rawData is one order, with header fields under document and lines
             // under items.
-            foreach (dynamic orders in rawData)
+            foreach (dynamic order in rawData)
             {
-                foreach (dynamic order in orders.items)
+                foreach (dynamic item in order.items)
                 {
                     JObject line = new JObject();
-                    line.Add("order_date", orders.document.order_information.order_date);
-                    line.Add("debtor_account", orders.document.debtor_account);                    
-                    line.Add("stock_code", order.stock_code);
-                    line.Add("quantity", order.quantity);
-                    line.Add("line_total_inclusive", order.line_total_inclusive);
-                    line.Add("line_total_exclusive", order.line_total_exclusive);
-                    line.Add("postal_code", orders.document.postal_code);
-                    line.Add("document_number", orders.document.document_number);
-                    line.Add("order_number", orders.document.order_number);
-                    line.Add("warehouse", orders.document.warehouse);
-                    line.Add("sales_representative_number", orders.document.sales_representative_number);
-                    line.Add("vat_number", orders.document.vat_number);
-                    line.Add("internal_order_number", orders.document.internal_order_number);
+                    line.Add("order_date", order.document.order_information.order_date);
+                    line.Add("debtor_account", order.document.debtor_account);                    
+                    line.Add("stock_code", item.stock_code);
+                    line.Add("quantity", item.quantity);
+                    line.Add("line_total_inclusive", item.line_total_inclusive);
+                    line.Add("line_total_exclusive", item.line_total_exclusive);
+                    line.Add("postal_code", order.document.postal_code);
+                    line.Add("document_number", order.document.document_number);
+                    line.Add("order_number", order.document.order_number);
+                    line.Add("warehouse", order.document.warehouse);
+                    line.Add("sales_representative_number", order.document.sales_representative_number);
+                    line.Add("vat_number", order.document.vat_number);
+                    line.Add("internal_order_number", order.document.internal_order_number);
                     mappedData.Add(line);
                 }
             }

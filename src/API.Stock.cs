@@ -24,7 +24,7 @@ namespace TeltaVio
         {
             // Keys are matched against input field names; each Func turns one field's token into
             // replacement key/value pairs, so one field can expand into several output fields.
-            Dictionary<string, Func<JToken, List<KeyValuePair<string, JToken>>>> list = new Dictionary<string, Func<JToken, List<KeyValuePair<string, JToken>>>>
+            Dictionary<string, Func<JToken, List<KeyValuePair<string, JToken>>>> conversions = new Dictionary<string, Func<JToken, List<KeyValuePair<string, JToken>>>>
             {
                 { "sell_prices", token =>
                     {
@@ -44,7 +44,7 @@ namespace TeltaVio
                 }
             };
             // Actual field rewriting happens in the shared SanitizeData step using this map.
-            return SanitizeData(rawData, list);
+            return SanitizeData(rawData, conversions);
 
         }
     }
