@@ -16,8 +16,8 @@ namespace TeltaVio
             int nReturned = 100;   // Size of returned pages - this could be recorded in app.config or db on a per Client basis
             int offset = 0;
             dynamic debtors = "";
-            bool repeatPage = false;
-            string md5 = null;
+            bool isLastPage = false;
+            string lastPage = null;
 
             for (;;)
             {
@@ -28,11 +28,8 @@ namespace TeltaVio
 
                 var request = new ApiRequest<RequestPayload<JObject>>(new RequestPayload<JObject>(jObjectBase));
 
-                IQ_Func<string, int, IntPtr, int, int> func =
-                    new IQ_Func<string, int, IntPtr, int, int>(IQ_API_Request_Debtor_Attributes);
-
                 // call the API
-                var json = MakeAPICall(request, func);
+                var json = MakeAPICall(request, new IQ_Func<string, int, IntPtr, int, int>(IQ_API_Request_Debtor_Attributes));
 
                 debtors = json?.iq_api_result_data.iq_root_json.debtors_master;
 
@@ -42,34 +39,34 @@ namespace TeltaVio
                     debtors = SanitizeDebtors(debtors);
                 }
 
-                // The md5 value carries over between passes by ref. A repeated page is dropped
-                // unexported, so the method then returns null.
-                if (IsRepeatPage(debtors, ref md5, "Customers", offset, nReturned))
+                // The lastPage signature carries over between passes by ref. A repeated page is
+                // dropped unexported, so the method then returns null.
+                if (IsRepeatPage(debtors, ref lastPage, "Customers", offset, nReturned))
                 {  // Sent Response contains the same information as last time
-                    repeatPage = true;
+                    isLastPage = true;
                     debtors = null;
-                    Exporter.ExportLargeData(debtors, "Customers", repeatPage);
+                    Exporter.ExportLargeData(debtors, "Customers", isLastPage);
                     break;
                 }
                 
                 if (debtors == null) // not previously aborted - export whatever data came through
                 {
-                    repeatPage = true;
+                    isLastPage = true;
                     // Passing true marks this as the final export call.
-                    Exporter.ExportLargeData(debtors, "Customers", repeatPage);
+                    Exporter.ExportLargeData(debtors, "Customers", isLastPage);
                     break;
                 }
 
                 // A page shorter than nReturned is treated as the last one.
                 if (debtors.Count < nReturned)
                 {   // we have received an incomplete page - export data
-                    repeatPage = true;
-                    Exporter.ExportLargeData(debtors, "Customers", repeatPage);
+                    isLastPage = true;
+                    Exporter.ExportLargeData(debtors, "Customers", isLastPage);
                     break;
                 }
 
                 // Write file as is
-                Exporter.ExportLargeData(debtors, "Customers", repeatPage);
+                Exporter.ExportLargeData(debtors, "Customers", isLastPage);
 
                 // With 100 per page, offsets run 0, 100, 200 and so on.
                 offset += nReturned;

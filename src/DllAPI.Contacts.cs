@@ -17,8 +17,8 @@ namespace TeltaVio
          var count = 100;
          var start = 0;
                 dynamic result = "";
-                dynamic done = false;
-                string last_key = null;
+                bool done = false;
+                string lastPage = null;
 
         while (true)
         {
@@ -26,15 +26,15 @@ namespace TeltaVio
                 AddPaging(parameters, count, start);
                 var request = new ApiRequest<RequestPayload<JObject>>(new RequestPayload<JObject>(parameters));
                 
-                dynamic pointer = MakeAPICall(request, new IQ_Func<string, int, IntPtr, int, int>(IQ_API_Request_Debtor_Attributes));
-                var document = pointer?.iq_api_result_data.iq_root_json.debtors_master;
+                dynamic response = MakeAPICall(request, new IQ_Func<string, int, IntPtr, int, int>(IQ_API_Request_Debtor_Attributes));
+                var debtors = response?.iq_api_result_data.iq_root_json.debtors_master;
 
-                result = document;
+                result = debtors;
 
                 result = result == null || isTesting ? result : SanitizeContacts(result);
 
            // A repeat page is dropped, and the final call ends the run with the pages before it
-           if (IsRepeatPage(result, ref last_key, "Contacts", start, count))
+           if (IsRepeatPage(result, ref lastPage, "Contacts", start, count))
                {
                 done = true;
                 result = null;
@@ -49,7 +49,7 @@ namespace TeltaVio
                 break;
             }
            // The short page is decided on the page's debtors, not on the contacts they gave
-           else if (document.Count < count)
+           else if (debtors.Count < count)
             {
                  done = true;
                  Exporter.ExportLargeData(result, "Contacts", done);

@@ -12,7 +12,7 @@ namespace TeltaVio
 			// Try grabbing 100 every time
 			int limit = 100;   // 100 seems to take about 6 seconds max
 			int offset = 0;
-			string offsetHolder = null;
+			string lastPage = null;
 
 			while (true)
 			{
@@ -26,9 +26,9 @@ namespace TeltaVio
 				authElements.Add("record_limit", limit);
 				authElements.Add("record_offset", offset);
 
-				ApiRequest<RequestPayload<JObject>> apiFunc = new ApiRequest<RequestPayload<JObject>>(new RequestPayload<JObject>(authElements));
+				ApiRequest<RequestPayload<JObject>> request = new ApiRequest<RequestPayload<JObject>>(new RequestPayload<JObject>(authElements));
 
-				dynamic result = MakeAPICall(apiFunc, IQ_API_Request_Stock_ContractPricing);
+				dynamic result = MakeAPICall(request, IQ_API_Request_Stock_ContractPricing);
 				dynamic json = result?.iq_api_result_data?.iq_root_json?.stock_contract_pricing;
 
 				if (json == null)
@@ -39,7 +39,7 @@ namespace TeltaVio
 					break;
 				}
 
-				if (IsRepeatPage(json, ref offsetHolder, "DealsByGroup", offset, limit))
+				if (IsRepeatPage(json, ref lastPage, "DealsByGroup", offset, limit))
 				{
 					Exporter.ExportLargeData(null, "DealsByGroup", true);
 					break;

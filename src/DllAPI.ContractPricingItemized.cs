@@ -11,10 +11,10 @@ namespace TeltaVio
         {
 			int limit = 100;
 			int offset = 0;
-			string last_repeat_key = null;
+			string lastPage = null;
 			while (true)
 			{
-				JObject parms = API.GetAuthElements();
+				JObject parms = GetAuthElements();
 				// Both spellings are removed so the auth elements cannot carry a stale offset
 				// alongside the one added below.
 				parms.Remove("record_Offset");
@@ -28,18 +28,18 @@ namespace TeltaVio
 				dynamic result = response?.iq_api_result_data?.iq_root_json?.stock_contract_pricing_itemized;
 				if(result == null)
 				{
-					// Each exit path calls the exporter with null and append, so the export is
-					// finalised however paging ends.
-					Exporter.ExportLargeData(null, "DealsByDebtor", append: true);
+					// Each exit path calls the exporter with null as the last page, so the export
+					// is finalised however paging ends.
+					Exporter.ExportLargeData(null, "DealsByDebtor", isLastPage: true);
 					break;
 				}
 
 				// Cleaning runs before the repeat check, so repeats are compared on the cleaned
 				// page.
-				result = isTesting ? result : this.SanitizeContractPricingItemized(result);
-				if(IsRepeatPage(result, ref last_repeat_key, "DealsByDebtor", offset, limit))
+				result = isTesting ? result : SanitizeContractPricingItemized(result);
+				if(IsRepeatPage(result, ref lastPage, "DealsByDebtor", offset, limit))
 				{
-					Exporter.ExportLargeData(null, "DealsByDebtor", append: true);
+					Exporter.ExportLargeData(null, "DealsByDebtor", isLastPage: true);
 					break;
 				}
 
@@ -67,7 +67,7 @@ namespace TeltaVio
 				// records returned: stop.
 				if(record_count == 0 || next_offset <= offset || record_count < limit)
 				{
-					Exporter.ExportLargeData(null, "DealsByDebtor", append: true);
+					Exporter.ExportLargeData(null, "DealsByDebtor", isLastPage: true);
 					break;
 				}
 

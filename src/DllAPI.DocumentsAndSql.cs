@@ -94,10 +94,10 @@ namespace TeltaVio
 
             // Any non-zero return value is treated as a failure. The response buffer is converted
             // before the check so that error details can be read from it.
-            int method = IQ_API_Submit_Document_Sales_Order(str, submitOrderParamLength, out submitOrderPtr, ref submitOrderLength);
+            int callResult = IQ_API_Submit_Document_Sales_Order(str, submitOrderParamLength, out submitOrderPtr, ref submitOrderLength);
             string resultString = ConvertAPIResponse(submitOrderPtr, submitOrderLength);
 
-            if (method != 0)
+            if (callResult != 0)
             {
                 List<string> errors = new List<string>();
                 string main_err = "";
@@ -193,12 +193,12 @@ namespace TeltaVio
             IntPtr submitQuotePtr;
             int submitQuoteLength = 0;
 
-            int method = IQ_API_Submit_Document_Quote(str, submitQuoteParamLength, out submitQuotePtr, ref submitQuoteLength);
+            int callResult = IQ_API_Submit_Document_Quote(str, submitQuoteParamLength, out submitQuotePtr, ref submitQuoteLength);
             string resultString = ConvertAPIResponse(submitQuotePtr, submitQuoteLength);
             Logger.instance.Log($"resultString returned:");
             Logger.instance.Log(resultString);
 
-            if (method != 0)
+            if (callResult != 0)
             {
                 List<string> errors = new List<string>();
                 string main_err = "";

@@ -9,21 +9,21 @@ namespace TeltaVio
         public override dynamic RequestPricelists()
         {
             var aPageSize = 100;
-            var aStartPage = 0;
+            var aOffset = 0;
             dynamic aPriceLists = "";
-            dynamic aIsDone = false;
-            string aWhere = null;
+            bool aIsDone = false;
+            string aLastPage = null;
 
             while (true)
             {
                 //Get params
                 JObject RequestParams = GetAuthElements();
 
-                AddPaging(RequestParams, aPageSize, aStartPage);
+                AddPaging(RequestParams, aPageSize, aOffset);
 
                 //Make the request
-                var callAPIClasst = new ApiRequest<RequestPayload<JObject>>(new RequestPayload<JObject>(RequestParams));
-                var APIReturn = MakeAPICall(callAPIClasst, IQ_API_Request_Debtor_Price_List);
+                var request = new ApiRequest<RequestPayload<JObject>>(new RequestPayload<JObject>(RequestParams));
+                var APIReturn = MakeAPICall(request, IQ_API_Request_Debtor_Price_List);
 
 
                 // Any missing level in the result path, not just a null APIReturn, throws here
@@ -35,7 +35,7 @@ namespace TeltaVio
                     aPriceLists = SanitizePricelists(aPriceLists);
 
                 // If it is a repeat page stop the loop
-                if (IsRepeatPage(aPriceLists, ref aWhere, "PriceLists", aStartPage, aPageSize))
+                if (IsRepeatPage(aPriceLists, ref aLastPage, "PriceLists", aOffset, aPageSize))
                 {
                     aIsDone = true;
                     aPriceLists = null;
@@ -61,9 +61,9 @@ namespace TeltaVio
                 else
                 {
                     Exporter.ExportLargeData(aPriceLists, "PriceLists", aIsDone);
-                    // aStartPage is a record offset, so with a page size of 100 the requests start
+                    // aOffset counts records, so with a page size of 100 the requests start
                     // at 0, 100, 200 and so on.
-                    aStartPage += aPageSize;
+                    aOffset += aPageSize;
                     continue;
                 }
 

@@ -14,7 +14,7 @@ namespace TeltaVio
         public override dynamic RequestPromotions()
         {
             dynamic promotionsJson = "";
-            dynamic isLastPage = false;
+            bool isLastPage = false;
             string lastPageId = null;
 
             int take = 100;

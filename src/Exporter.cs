@@ -17,11 +17,11 @@ namespace TeltaVio
         private static Dictionary<string, List<JObject>> pendingRows = new Dictionary<string, List<JObject>>();
 
         /// <summary>
-        /// Holds the rows of data, a JArray of JObjects or null, under name. With append false more
-        /// pages may follow; with true all rows held for name are written to
+        /// Holds the rows of data, a JArray of JObjects or null, under name. With isLastPage
+        /// false more pages may follow; with true all rows held for name are written to
         /// File Base Directory/Imports/name.csv and the run of name ends.
         /// </summary>
-        public static void ExportLargeData(object data, string name, bool append)
+        public static void ExportLargeData(object data, string name, bool isLastPage)
         {
             if (!pendingRows.TryGetValue(name, out List<JObject> rows))
             {
@@ -32,7 +32,7 @@ namespace TeltaVio
             {
                 rows.AddRange(page.OfType<JObject>());
             }
-            if (!append)
+            if (!isLastPage)
             {
                 return;
             }
