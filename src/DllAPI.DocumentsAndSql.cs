@@ -146,7 +146,7 @@ namespace TeltaVio
 
                 } catch (Exception e)
                 {
-                    Logger.instance.Log($"Warning: Error extracting error description from response [{ resultString }]. Encountered exception { e.Message.ToString() }.");
+                    Logger.instance.Log($"Warning: Error extracting error description from response [{ resultString }]. Encountered exception { e.Message }.");
                     errors.Add(resultString);
                 }
 
@@ -247,7 +247,7 @@ namespace TeltaVio
                 }
                 catch (Exception e)
                 {
-                    Logger.instance.Log($"Warning: Error extracting error description from response [{ resultString }]. Encountered exception { e.Message.ToString() }.");
+                    Logger.instance.Log($"Warning: Error extracting error description from response [{ resultString }]. Encountered exception { e.Message }.");
                     errors.Add(resultString);
                 }
 
